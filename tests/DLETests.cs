@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace DLE.Tests {
+    public class DLETests {
+
+        static List<byte> Bytes(params byte[] bytes) {
+            return new List<byte>(bytes);
+        }
+
+        [Fact]
+        public void DLE8bit_PrepareRS485Packet_DoublesDleAndEndsWithChecksum() {
+            List<byte> packet = new DLE8bit().PrepareRS485Packet(0x10, 0x02, Bytes(0x41, 0x10));
+
+            Assert.Equal(Bytes(0x10, 0x02, 0x10, 0x10, 0x02, 0x41, 0x10, 0x10, 0x10, 0x03, 0x42), packet);
+        }
+
+        [Fact]
+        public void DLE8bit_CheckDlePacket_DecodesPacketAfterNoise() {
+            List<byte> rxData = Bytes(0xFF, 0x03, 0x10, 0x02, 0x01, 0x02, 0x41, 0x42, 0x10, 0x03, 0x01);
+            byte from = 0, to = 0;
+            List<byte> data = new List<byte>();
+
+            Assert.True(new DLE8bit().CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(1, from);
+            Assert.Equal(2, to);
+            Assert.Equal(Bytes(0x41, 0x42), data);
+        }
+
+        [Fact]
+        public void DLE16bit_PrepareRS485Packet_SendsHighByteFirstAndDoublesDle() {
+            List<byte> packet = new DLE16bit().PrepareRS485Packet(0x1001, 0x0210, Bytes(0x41));
+
+            Assert.Equal(Bytes(0x10, 0x02, 0x10, 0x10, 0x01, 0x02, 0x10, 0x10, 0x41, 0x10, 0x03, 0x43), packet);
+        }
+
+        [Fact]
+        public void DLE16bit_CheckDlePacket_DecodesPreparedPacket() {
+            DLE16bit dle = new DLE16bit();
+            List<byte> rxData = dle.PrepareRS485Packet(0x1010, 0x0003, Bytes(0x10, 0x68));
+            int from = 0, to = 0;
+            List<byte> data = new List<byte>();
+
+            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(0x1010, from);
+            Assert.Equal(0x0003, to);
+            Assert.Equal(Bytes(0x10, 0x68), data);
+        }
+
+        [Fact]
+        public void RemoveDlePacket_LetsNextPacketBeFound() {
+            DLE8bit dle = new DLE8bit();
+            List<byte> rxData = dle.PrepareRS485Packet(1, 2, Bytes(0x41));
+            rxData.AddRange(dle.PrepareRS485Packet(3, 4, Bytes(0x42)));
+            byte from = 0, to = 0;
+            List<byte> data = new List<byte>();
+
+            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(1, from);
+            Assert.True(dle.removeDlePacket(ref rxData));
+
+            data = new List<byte>();
+            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(3, from);
+            Assert.Equal(4, to);
+            Assert.Equal(Bytes(0x42), data);
+        }
+
+        [Fact]
+        public void CheckDlePacket_WaitsForRestOfPacket() {
+            DLE8bit dle = new DLE8bit();
+            List<byte> packet = dle.PrepareRS485Packet(1, 2, Bytes(0x41, 0x42));
+            List<byte> rxData = packet.GetRange(0, 6);
+            byte from = 0, to = 0;
+            List<byte> data = new List<byte>();
+
+            Assert.False(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(packet.GetRange(0, 6), rxData);
+
+            rxData.AddRange(packet.GetRange(6, packet.Count - 6));
+            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(Bytes(0x41, 0x42), data);
+        }
+
+        [Theory]
+        [InlineData(new byte[] { 0x10, 0x02, 0x01, 0x02, 0x41, 0x10, 0x03, 0x00 })]       //wrong checksum
+        [InlineData(new byte[] { 0x10, 0x02, 0x01, 0x02, 0x10, 0x41, 0x10, 0x03, 0x00 })] //DLE followed by data
+        [InlineData(new byte[] { 0x10, 0x02, 0x10, 0x05, 0x41, 0x10, 0x03, 0x00 })]       //from 0x10 not sent twice
+        public void CheckDlePacket_RejectsBadPacketAndFindsNextOne(byte[] badPacket) {
+            DLE8bit dle = new DLE8bit();
+            List<byte> rxData = Bytes(badPacket);
+            rxData.AddRange(dle.PrepareRS485Packet(3, 4, Bytes(0x42)));
+            byte from = 9, to = 9;
+            List<byte> data = new List<byte>();
+
+            Assert.False(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(0, from);
+            Assert.Equal(0, to);
+
+            data = new List<byte>();
+            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(3, from);
+            Assert.Equal(4, to);
+            Assert.Equal(Bytes(0x42), data);
+        }
+
+        [Theory]
+        [InlineData(new byte[] { 0x10, 0x02, 0x01, 0x02, 0x10, 0x10, 0x03, 0x00 }, false)]
+        [InlineData(new byte[] { 0x10, 0x02, 0x01, 0x02, 0x10, 0x10, 0x10, 0x03, 0x00 }, true)]
+        public void HaveEnd_TellsEscapedDataFromEnd(byte[] bytes, bool expected) {
+            List<byte> rxData = Bytes(bytes);
+
+            Assert.Equal(expected, new DLE().HaveEnd(ref rxData));
+        }
+
+        [Theory]
+        [InlineData(0x03, true)]  //XOR of the bytes on the wire
+        [InlineData(0x13, true)]  //XOR that counts the doubled 0x10 once
+        [InlineData(0x04, false)]
+        public void CheckChecksum_AcceptsBothChecksums(byte checksum, bool expected) {
+            List<byte> rxData = Bytes(0x10, 0x02, 0x10, 0x10, 0x02, 0x10, 0x03, checksum);
+            int counter = 7;
+
+            Assert.Equal(expected, new DLE().CheckChecksum(rxData, ref counter));
+        }
+    }
+}
