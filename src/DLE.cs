@@ -146,7 +146,7 @@ namespace DLE {
             bool packetFetched;
             packetFetched = false;
 
-            System.Collections.Generic.List<byte> rxData_ = rxData;
+            System.Collections.Generic.List<byte> rxData_ = new System.Collections.Generic.List<byte>(rxData);
 
             if (FindStart(ref rxData_)
                 && FindEnd(ref rxData_)) {

@@ -67,6 +67,22 @@ namespace DLE.Tests {
         }
 
         [Fact]
+        public void RemoveDlePacket_KeepsPacketThatHasNotFullyArrived() {
+            DLE8bit dle = new DLE8bit();
+            List<byte> packet = Bytes(0x10, 0x02, 0x01, 0x02, 0x41, 0x42, 0x10, 0x03, 0x01);
+            List<byte> rxData = packet.GetRange(0, 5);
+
+            Assert.False(dle.removeDlePacket(ref rxData));
+            Assert.Equal(packet.GetRange(0, 5), rxData);
+
+            rxData.AddRange(packet.GetRange(5, 4));
+            byte from = 0, to = 0;
+            List<byte> data = new List<byte>();
+            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+            Assert.Equal(Bytes(0x41, 0x42), data);
+        }
+
+        [Fact]
         public void CheckDlePacket_WaitsForRestOfPacket() {
             DLE8bit dle = new DLE8bit();
             List<byte> packet = dle.PrepareRS485Packet(1, 2, Bytes(0x41, 0x42));
