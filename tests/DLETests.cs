@@ -8,6 +8,16 @@ namespace DLE.Tests {
             return new List<byte>(bytes);
         }
 
+        static void AssertDecodes(DLE8bit dle, List<byte> rxData, byte from, byte to, List<byte> data) {
+            byte unitFrom = 0, unitTo = 0;
+            List<byte> received = new List<byte>();
+
+            Assert.True(dle.CheckDlePacket(rxData, ref unitFrom, ref unitTo, ref received));
+            Assert.Equal(from, unitFrom);
+            Assert.Equal(to, unitTo);
+            Assert.Equal(data, received);
+        }
+
         [Fact]
         public void DLE8bit_PrepareRS485Packet_DoublesDleAndEndsWithChecksum() {
             List<byte> packet = new DLE8bit().PrepareRS485Packet(0x10, 0x02, Bytes(0x41, 0x10));
@@ -18,13 +28,8 @@ namespace DLE.Tests {
         [Fact]
         public void DLE8bit_CheckDlePacket_DecodesPacketAfterNoise() {
             List<byte> rxData = Bytes(0xFF, 0x03, 0x10, 0x02, 0x01, 0x02, 0x41, 0x42, 0x10, 0x03, 0x01);
-            byte from = 0, to = 0;
-            List<byte> data = new List<byte>();
 
-            Assert.True(new DLE8bit().CheckDlePacket(rxData, ref from, ref to, ref data));
-            Assert.Equal(1, from);
-            Assert.Equal(2, to);
-            Assert.Equal(Bytes(0x41, 0x42), data);
+            AssertDecodes(new DLE8bit(), rxData, 1, 2, Bytes(0x41, 0x42));
         }
 
         [Fact]
@@ -52,18 +57,10 @@ namespace DLE.Tests {
             DLE8bit dle = new DLE8bit();
             List<byte> rxData = dle.PrepareRS485Packet(1, 2, Bytes(0x41));
             rxData.AddRange(dle.PrepareRS485Packet(3, 4, Bytes(0x42)));
-            byte from = 0, to = 0;
-            List<byte> data = new List<byte>();
 
-            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
-            Assert.Equal(1, from);
+            AssertDecodes(dle, rxData, 1, 2, Bytes(0x41));
             Assert.True(dle.removeDlePacket(ref rxData));
-
-            data = new List<byte>();
-            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
-            Assert.Equal(3, from);
-            Assert.Equal(4, to);
-            Assert.Equal(Bytes(0x42), data);
+            AssertDecodes(dle, rxData, 3, 4, Bytes(0x42));
         }
 
         [Fact]
@@ -76,10 +73,7 @@ namespace DLE.Tests {
             Assert.Equal(packet.GetRange(0, 5), rxData);
 
             rxData.AddRange(packet.GetRange(5, 4));
-            byte from = 0, to = 0;
-            List<byte> data = new List<byte>();
-            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
-            Assert.Equal(Bytes(0x41, 0x42), data);
+            AssertDecodes(dle, rxData, 1, 2, Bytes(0x41, 0x42));
         }
 
         [Fact]
@@ -94,8 +88,7 @@ namespace DLE.Tests {
             Assert.Equal(packet.GetRange(0, 6), rxData);
 
             rxData.AddRange(packet.GetRange(6, packet.Count - 6));
-            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
-            Assert.Equal(Bytes(0x41, 0x42), data);
+            AssertDecodes(dle, rxData, 1, 2, Bytes(0x41, 0x42));
         }
 
         [Theory]
@@ -113,11 +106,7 @@ namespace DLE.Tests {
             Assert.Equal(0, from);
             Assert.Equal(0, to);
 
-            data = new List<byte>();
-            Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
-            Assert.Equal(3, from);
-            Assert.Equal(4, to);
-            Assert.Equal(Bytes(0x42), data);
+            AssertDecodes(dle, rxData, 3, 4, Bytes(0x42));
         }
 
         [Theory]
