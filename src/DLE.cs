@@ -314,27 +314,33 @@ namespace DLE {
                         }
                     }
                     unitFrom = (int)A << 8;
-                    A = rxData[counter++];
-                    if (A == dle._DLE_) {
-                        if (rxData[counter++] != dle._DLE_) {
-                            commErr = true;
+                    if (!commErr) {
+                        A = rxData[counter++];
+                        if (A == dle._DLE_) {
+                            if (rxData[counter++] != dle._DLE_) {
+                                commErr = true;
+                            }
                         }
+                        unitFrom = unitFrom | (int)A;
                     }
-                    unitFrom = unitFrom | (int)A;
-                    A = rxData[counter++];
-                    if (A == dle._DLE_) {
-                        if (rxData[counter++] != dle._DLE_) {
-                            commErr = true;
+                    if (!commErr) {
+                        A = rxData[counter++];
+                        if (A == dle._DLE_) {
+                            if (rxData[counter++] != dle._DLE_) {
+                                commErr = true;
+                            }
                         }
+                        unitTo = (int)A << 8;
                     }
-                    unitTo = (int)A << 8;
-                    A = rxData[counter++];
-                    if (A == dle._DLE_) {
-                        if (rxData[counter++] != dle._DLE_) {
-                            commErr = true;
+                    if (!commErr) {
+                        A = rxData[counter++];
+                        if (A == dle._DLE_) {
+                            if (rxData[counter++] != dle._DLE_) {
+                                commErr = true;
+                            }
                         }
+                        unitTo = unitTo | (int)A;
                     }
-                    unitTo = unitTo | (int)A;
 
                     if (!commErr) {
                         complete = dle.FetchData(rxData, ref counter, ref data);

@@ -42,10 +42,13 @@ namespace DLE.Tests {
         [Fact]
         public void DLE16bit_CheckDlePacket_DecodesPreparedPacket() {
             DLE16bit dle = new DLE16bit();
-            List<byte> rxData = dle.PrepareRS485Packet(0x1010, 0x0003, Bytes(0x10, 0x68));
+            List<byte> rxData = Bytes(0x10, 0x02, 0x01, 0x10, 0x03, 0x00); //0x10 in from not sent twice
             int from = 0, to = 0;
             List<byte> data = new List<byte>();
 
+            Assert.False(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
+
+            rxData.AddRange(dle.PrepareRS485Packet(0x1010, 0x0003, Bytes(0x10, 0x68)));
             Assert.True(dle.CheckDlePacket(rxData, ref from, ref to, ref data));
             Assert.Equal(0x1010, from);
             Assert.Equal(0x0003, to);
