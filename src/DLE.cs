@@ -305,41 +305,41 @@ namespace DLE {
                 if (dle.HaveEnd(ref rxData)) {
                     //now the real work 
                     counter = 2;
-                    Byte A;
+                    Byte addressByte;
 
-                    A = rxData[counter++];
-                    if (A == dle._DLE_) {
+                    addressByte = rxData[counter++];
+                    if (addressByte == dle._DLE_) {
                         if (rxData[counter++] != dle._DLE_) {
                             commErr = true;
                         }
                     }
-                    unitFrom = (int)A << 8;
+                    unitFrom = (int)addressByte << 8;
                     if (!commErr) {
-                        A = rxData[counter++];
-                        if (A == dle._DLE_) {
+                        addressByte = rxData[counter++];
+                        if (addressByte == dle._DLE_) {
                             if (rxData[counter++] != dle._DLE_) {
                                 commErr = true;
                             }
                         }
-                        unitFrom = unitFrom | (int)A;
+                        unitFrom = unitFrom | (int)addressByte;
                     }
                     if (!commErr) {
-                        A = rxData[counter++];
-                        if (A == dle._DLE_) {
+                        addressByte = rxData[counter++];
+                        if (addressByte == dle._DLE_) {
                             if (rxData[counter++] != dle._DLE_) {
                                 commErr = true;
                             }
                         }
-                        unitTo = (int)A << 8;
+                        unitTo = (int)addressByte << 8;
                     }
                     if (!commErr) {
-                        A = rxData[counter++];
-                        if (A == dle._DLE_) {
+                        addressByte = rxData[counter++];
+                        if (addressByte == dle._DLE_) {
                             if (rxData[counter++] != dle._DLE_) {
                                 commErr = true;
                             }
                         }
-                        unitTo = unitTo | (int)A;
+                        unitTo = unitTo | (int)addressByte;
                     }
 
                     if (!commErr) {
