@@ -313,7 +313,7 @@ namespace DLE {
                             commErr = true;
                         }
                     }
-                    unitFrom = (int)addressByte << 8;
+                    unitFrom = addressByte << 8;
                     if (!commErr) {
                         addressByte = rxData[counter++];
                         if (addressByte == dle._DLE_) {
@@ -321,7 +321,7 @@ namespace DLE {
                                 commErr = true;
                             }
                         }
-                        unitFrom = unitFrom | (int)addressByte;
+                        unitFrom = unitFrom | addressByte;
                     }
                     if (!commErr) {
                         addressByte = rxData[counter++];
@@ -330,7 +330,7 @@ namespace DLE {
                                 commErr = true;
                             }
                         }
-                        unitTo = (int)addressByte << 8;
+                        unitTo = addressByte << 8;
                     }
                     if (!commErr) {
                         addressByte = rxData[counter++];
@@ -339,7 +339,7 @@ namespace DLE {
                                 commErr = true;
                             }
                         }
-                        unitTo = unitTo | (int)addressByte;
+                        unitTo = unitTo | addressByte;
                     }
 
                     if (!commErr) {
