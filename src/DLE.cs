@@ -111,9 +111,8 @@ namespace DLE {
             ref int counter) {
             bool correct = false;
 
-            int i = 0;
             Byte checksum1 = 0, checksum2 = 0;
-            for (i = 0; i < counter; i++) {
+            for (int i = 0; i < counter; i++) {
                 if (rxData[i] == _DLE_ && rxData[i + 1] == _DLE_) {
                     //special case
                     checksum1 ^= rxData[i];
@@ -133,8 +132,7 @@ namespace DLE {
         }
 
         public byte GetChecksum(System.Collections.Generic.List<byte> txData) {
-            byte checksum;
-            checksum = 0;
+            byte checksum = 0;
             foreach (byte x in txData) {
                     checksum ^= x;
             }
@@ -143,8 +141,7 @@ namespace DLE {
 
         public bool removeDlePacket(ref System.Collections.Generic.List<byte> rxData) {
 
-            bool packetFetched;
-            packetFetched = false;
+            bool packetFetched = false;
 
             System.Collections.Generic.List<byte> rxData_ = new System.Collections.Generic.List<byte>(rxData);
 
