@@ -165,7 +165,7 @@ namespace DLE {
             ref byte unitFrom, ref byte unitTo, ref System.Collections.Generic.List<byte> data) {
             bool found = false;    //this will be true when the packet is found
             bool commErr = false;  //communications detected some problemes with incomming data
-            bool complete = false; //support variable for breaking the for looploop
+            bool complete = false; //support variable for breaking the for loop
             int counter = 0;      //position in input data
 
             //we will need some "local" copies so that the operation 
