@@ -201,8 +201,7 @@ namespace DLE {
                         }
                     }
                     if (!commErr) {
-                        bool correctChecksum = false;
-                        correctChecksum = dle.CheckChecksum(rxData, ref counter);
+                        bool correctChecksum = dle.CheckChecksum(rxData, ref counter);
                         if (!correctChecksum) {
                             commErr = true;
                         }
@@ -346,8 +345,7 @@ namespace DLE {
                         }
                     }
                     if (!commErr) {
-                        bool correctChecksum = false;
-                        correctChecksum = dle.CheckChecksum(rxData, ref counter);
+                        bool correctChecksum = dle.CheckChecksum(rxData, ref counter);
                         if (!correctChecksum) {
                             System.Console.WriteLine("Checksum :\t");
                             foreach (byte x in rxData) {
