@@ -301,9 +301,7 @@ namespace DLE {
                 if (dle.HaveEnd(ref rxData)) {
                     //now the real work 
                     counter = 2;
-                    Byte addressByte;
-
-                    addressByte = rxData[counter++];
+                    Byte addressByte = rxData[counter++];
                     if (addressByte == dle._DLE_) {
                         if (rxData[counter++] != dle._DLE_) {
                             commErr = true;
